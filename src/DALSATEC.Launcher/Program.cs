@@ -52,6 +52,16 @@ public static class WindowApi
     [DllImport("kernel32.dll", CharSet = CharSet.Unicode)] public static extern nint CreateMutexW(nint sa, bool owner, string name);
     [DllImport("kernel32.dll")] public static extern int GetLastError();
 
+    public const uint WM_DESTROY = 0x0002, WM_PAINT = 0x000F, WM_ERASEBKGND = 0x0014, WM_SETCURSOR = 0x0020,
+        WM_NCHITTEST = 0x0084, WM_KEYDOWN = 0x0100, WM_TIMER = 0x0113, WM_MOUSEMOVE = 0x0200, WM_LBUTTONUP = 0x0202,
+        WM_MOUSELEAVE = 0x02A3, WM_DPICHANGED = 0x02E0, WM_APP = 0x8000;
+    public const int HTCLIENT = 1, IDC_ARROW = 32512, IDC_HAND = 32649, IDI_APPLICATION = 32512, SW_SHOWNORMAL = 1, SW_MINIMIZE = 6;
+    public const uint TME_LEAVE = 0x2, SWP_NOZORDER = 0x4, SWP_NOACTIVATE = 0x10;
+    public const uint WS_POPUP = 0x80000000, WS_SYSMENU = 0x80000, WS_MINIMIZEBOX = 0x20000, WS_EX_APPWINDOW = 0x40000;
+    public const uint IMAGE_ICON = 1, LR_DEFAULTSIZE = 0x40, LR_SHARED = 0x8000, COINIT_APARTMENTTHREADED = 0x2;
+    public const int SM_CXSCREEN = 0, SM_CYSCREEN = 1, LOGPIXELSX = 88, ERROR_ALREADY_EXISTS = 183;
+    public const int DWMWA_WINDOW_CORNER_PREFERENCE = 33, DWMWCP_ROUND = 2;
+
     public static int LOWORD(nint v) => (short)(v.ToInt64() & 0xFFFF);
     public static int HIWORD(nint v) => (short)((v.ToInt64() >> 16) & 0xFFFF);
 }

@@ -58,6 +58,73 @@ public static class WindowHost
         return status == 0 ? 0 : 1;
     }
 
+    const string ClassName = "DALSATEC.Launcher";
+
+    /// <summary>The launcher window: one per user, per-monitor DPI aware, frameless. Returns the exit code.</summary>
+    public static unsafe int Run(App app)
+    {
+        if (WindowApi.SetProcessDpiAwarenessContext(-4) == IntPtr.Zero) WindowApi.SetProcessDPIAware();
+        WindowApi.CreateMutexW(IntPtr.Zero, true, ClassName);
+        if (WindowApi.GetLastError() == WindowApi.ERROR_ALREADY_EXISTS)
+        {
+            IntPtr other = WindowApi.FindWindowW(ClassName, null);
+            if (other != IntPtr.Zero) WindowApi.SetForegroundWindow(other);
+            Log.Write("already running");
+            return 0;
+        }
+        WindowApi.CoInitializeEx(IntPtr.Zero, WindowApi.COINIT_APARTMENTTHREADED);
+        _app = app;
+        Gfx.Startup();
+        _logo = Gfx.LoadImage(Gfx.Resource("logo.png"));
+        _sign = Gfx.LoadImage(Gfx.Resource("sign.png"));
+
+        IntPtr hinst = WindowApi.GetModuleHandleW(null);
+        var wc = new WNDCLASSEXW
+        {
+            cbSize = Marshal.SizeOf<WNDCLASSEXW>(),
+            lpfnWndProc = (IntPtr)(delegate* unmanaged[Stdcall]<IntPtr, uint, IntPtr, IntPtr, IntPtr>)&WndProc,
+            hInstance = hinst,
+            hCursor = WindowApi.LoadCursorW(IntPtr.Zero, new IntPtr(WindowApi.IDC_ARROW)),
+            hIcon = WindowApi.LoadImageW(hinst, new IntPtr(WindowApi.IDI_APPLICATION), WindowApi.IMAGE_ICON, 0, 0, WindowApi.LR_DEFAULTSIZE | WindowApi.LR_SHARED),
+            lpszClassName = Marshal.StringToHGlobalUni(ClassName),
+        };
+        if (WindowApi.RegisterClassExW(ref wc) == 0) { Log.Write("RegisterClassExW failed: " + WindowApi.GetLastError()); return 1; }
+        _hwnd = WindowApi.CreateWindowExW(WindowApi.WS_EX_APPWINDOW, ClassName, "DALSATEC Launcher",
+            WindowApi.WS_POPUP | WindowApi.WS_SYSMENU | WindowApi.WS_MINIMIZEBOX, 0, 0, 960, 632, IntPtr.Zero, IntPtr.Zero, hinst, IntPtr.Zero);
+        if (_hwnd == IntPtr.Zero) { Log.Write("CreateWindowExW failed: " + WindowApi.GetLastError()); return 1; }
+
+        uint dpi = WindowApi.GetDpiForWindow(_hwnd);
+        if (dpi == 0)
+        {
+            IntPtr dc = WindowApi.GetDC(IntPtr.Zero);
+            dpi = (uint)WindowApi.GetDeviceCaps(dc, WindowApi.LOGPIXELSX);
+            WindowApi.ReleaseDC(IntPtr.Zero, dc);
+        }
+        _scale = dpi > 0 ? dpi / 96f : 1f;
+        int w = (int)(960 * _scale), h = (int)(632 * _scale);
+        WindowApi.SetWindowPos(_hwnd, IntPtr.Zero, (WindowApi.GetSystemMetrics(WindowApi.SM_CXSCREEN) - w) / 2,
+            (WindowApi.GetSystemMetrics(WindowApi.SM_CYSCREEN) - h) / 2, w, h, WindowApi.SWP_NOZORDER | WindowApi.SWP_NOACTIVATE);
+        int corners = WindowApi.DWMWCP_ROUND;
+        WindowApi.DwmSetWindowAttribute(_hwnd, WindowApi.DWMWA_WINDOW_CORNER_PREFERENCE, ref corners, sizeof(int));
+
+        app.Changed += () => WindowApi.PostMessageW(_hwnd, WindowApi.WM_APP + 1, IntPtr.Zero, IntPtr.Zero);
+        WindowApi.SetTimer(_hwnd, new IntPtr(1), 40, IntPtr.Zero);   // animation and the offline retry
+        WindowApi.ShowWindow(_hwnd, WindowApi.SW_SHOWNORMAL);
+        WindowApi.UpdateWindow(_hwnd);
+        app.Start(false);
+        _ = Task.Run(() => app.LoadSideInfo(_sideCts.Token));
+
+        while (WindowApi.GetMessageW(out var msg, IntPtr.Zero, 0, 0) > 0)
+        {
+            WindowApi.TranslateMessage(ref msg);
+            WindowApi.DispatchMessageW(ref msg);
+        }
+        _sideCts.Cancel();
+        app.Cancel();
+        try { app.Wait().Wait(3000); } catch { }
+        return 0;
+    }
+
     // ---------- window ----------
     [UnmanagedCallersOnly(CallConvs = new[] { typeof(System.Runtime.CompilerServices.CallConvStdcall) })]
     static IntPtr WndProc(IntPtr h, uint m, IntPtr w, IntPtr l)

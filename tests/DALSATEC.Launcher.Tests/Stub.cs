@@ -53,5 +53,10 @@ public sealed class Stub : IAsyncDisposable
         return app;
     }
 
-    public async ValueTask DisposeAsync() => await _web.DisposeAsync();
+    public async ValueTask DisposeAsync()
+    {
+        await _web.DisposeAsync();
+        Directory.Delete(Data, true);
+        Directory.Delete(Root, true);
+    }
 }

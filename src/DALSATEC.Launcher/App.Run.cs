@@ -66,8 +66,7 @@ public sealed partial class App
                     async (f, t) =>
                     {
                         var dest = Path.Combine(u.GameDir, f.Path);
-                        await Fetch(m.FileUri(f), dest + ".part", f.Size, f.Sha256, t);
-                        File.Move(dest + ".part", dest, true);
+                        await Fetch(m.FileUri(f), dest, f.Size, f.Sha256, t);
                         lock (u.State)
                         {
                             u.State.Files[f.Path] = new FileRec { Size = f.Size, MTime = File.GetLastWriteTimeUtc(dest).Ticks, Sha256 = f.Sha256 };
@@ -143,10 +142,11 @@ public sealed partial class App
         return plan;
     }
 
-    /// <summary>Streams <paramref name="uri"/> into <paramref name="part"/> and checks its size and sha256;
-    /// a mismatch deletes it and throws.</summary>
-    private async Task Fetch(Uri uri, string part, long size, string sha256, CancellationToken ct)
+    /// <summary>Streams <paramref name="uri"/> into <paramref name="dest"/>.part, checks its size and sha256
+    /// and only then puts it at <paramref name="dest"/>; a mismatch deletes it and throws.</summary>
+    private async Task Fetch(Uri uri, string dest, long size, string sha256, CancellationToken ct)
     {
+        var part = dest + ".part";
         Directory.CreateDirectory(Path.GetDirectoryName(part)!);
         string got;
         long len;
@@ -170,8 +170,9 @@ public sealed partial class App
         if (len != size || got != sha256)
         {
             File.Delete(part);
-            throw new InvalidDataException($"Файл повреждён при загрузке: {Path.GetFileName(part[..^5])}");
+            throw new InvalidDataException($"Файл повреждён при загрузке: {Path.GetFileName(dest)}");
         }
+        File.Move(part, dest, true);
     }
 
     private void Counted(int n)
@@ -202,8 +203,7 @@ public sealed partial class App
         var fresh = exe + ".new";
         try
         {
-            await Fetch(m.Resolve(l.Url), fresh + ".part", l.Size, l.Sha256, ct);
-            File.Move(fresh + ".part", fresh, true);
+            await Fetch(m.Resolve(l.Url), fresh, l.Size, l.Sha256, ct);
             File.Move(exe, exe + ".old", true);
             try { File.Move(fresh, exe); }
             catch { File.Move(exe + ".old", exe); throw; }

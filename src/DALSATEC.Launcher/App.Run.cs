@@ -207,6 +207,7 @@ public sealed partial class App
             File.Move(exe, exe + ".old", true);
             try { File.Move(fresh, exe); }
             catch { File.Move(exe + ".old", exe); throw; }
+            if (!OperatingSystem.IsWindows()) File.SetUnixFileMode(exe, File.GetUnixFileMode(exe + ".old"));
             Log.Write($"launcher updated to {l.Version}");
             RestartWith = exe;
             Changed?.Invoke();

@@ -35,7 +35,7 @@ public static class Program
         var exeDir = AppContext.BaseDirectory.TrimEnd('\\', '/');
         bool portable = File.Exists(Path.Combine(exeDir, "portable.txt"));
         var root = Arg("root") ?? (portable ? exeDir : Path.Combine(
-            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "DALSATEC"));
+            Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "DALSATEC"));
         root = Path.GetFullPath(root);
         Directory.CreateDirectory(root);
         Log.Init(Path.Combine(root, "launcher"));

@@ -1,11 +1,16 @@
-/* Stand-in for Windows' shlwapi.dll on Linux, for `--shot` only: SHCreateMemStream makes no stream.
-   libgdiplus cannot read an image from a stream (GdipCreateBitmapFromStream is not implemented), so
-   Gfx.LoadImage gives no image and the logo, sign and news images stay blank. */
-#include <stddef.h>
+/* Stand-in for Windows' shlwapi.dll on Linux: SHCreateMemStream. The stream is this stand-in's own small
+   struct, the length and a copy of the bytes; gdiplus.c's GdipCreateBitmapFromStream reads it. */
+#include <stdlib.h>
+#include <string.h>
 
-void *SHCreateMemStream(const unsigned char *data, unsigned int size)
+struct memstream { unsigned int size; unsigned char data[]; };
+
+struct memstream *SHCreateMemStream(const unsigned char *data, unsigned int size)
 {
-    (void)data;
-    (void)size;
-    return NULL;
+    struct memstream *s = malloc(sizeof *s + size);
+    if (s == NULL)
+        return NULL;
+    s->size = size;
+    memcpy(s->data, data, size);
+    return s;
 }

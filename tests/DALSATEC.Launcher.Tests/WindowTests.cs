@@ -17,7 +17,6 @@ public class WindowTests
             await Task.Delay(100);
         File.SetUnixFileMode(s.Game("game.sh"), UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
         p.StandardInput.Write("wait 500\nclick 816 567\nwait 5000\n");
-        p.StandardInput.Flush();
         Assert.True(p.WaitForExit(15000));   // before the end of the script: the window closed itself
         Assert.Equal(0, p.ExitCode);
         var started = s.Game("started.txt");

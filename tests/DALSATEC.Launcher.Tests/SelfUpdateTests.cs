@@ -27,10 +27,11 @@ public class SelfUpdateTests
     {
         var (s, app, exe) = await Setup("99.0.0");
         await using var _ = s;
-        File.SetUnixFileMode(exe, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var mode = UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute;
+        File.SetUnixFileMode(exe, mode);
         Assert.True(await app.SelfUpdate(await Fetch(s), exe, default));
         Assert.Equal("new launcher 99.0.0", File.ReadAllText(exe));
-        Assert.Equal(UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute, File.GetUnixFileMode(exe));
+        Assert.Equal(mode, File.GetUnixFileMode(exe));
         Assert.Equal("running launcher", File.ReadAllText(exe + ".old"));
         Assert.Equal(exe, app.RestartWith);
     }

@@ -8,12 +8,14 @@
      shot PATH    the last painted frame to a PNG
      close        WM_CLOSE; so is the end of input
    Paints go to a GDI+ bitmap of the client area's size (libgdiplus takes a bitmap's Graphics as an HDC).
-   What Windows would show elsewhere (ShellExecuteW, minimising) is a line on standard output. */
+   What Windows would show elsewhere (ShellExecuteW, minimising) is a line on standard output. CoCreateInstance
+   makes one class, the shell link, whose Save writes a small text file naming the target and its folder. */
 #include <errno.h>
 #include <fcntl.h>
 #include <pthread.h>
 #include <stdint.h>
 #include <stdio.h>
+#include <stdlib.h>
 #include <string.h>
 #include <sys/file.h>
 #include <time.h>
@@ -334,10 +336,99 @@ void *GetModuleHandleW(const unsigned short *name) { return &module; }
 int DwmSetWindowAttribute(void *h, int a, const int *v, int n) { return 0; }
 int CoInitializeEx(void *reserved, unsigned coinit) { return 0; }
 
+/* The shell link: one plain object, seen as IShellLinkW (21 slots) and as IPersistFile (9 slots), that keeps
+   the target and the working folder; Save writes them to a small text file, not the .lnk format. Only the
+   slots that the launcher calls do anything, the others answer E_NOTIMPL. */
+enum { S_OK = 0, E_NOTIMPL = (int)0x80004001, E_NOINTERFACE = (int)0x80004002, E_FAIL = (int)0x80004005,
+       REGDB_E_CLASSNOTREG = (int)0x80040154 };
+static const GUID CLSID_ShellLink = { 0x00021401, 0, 0, { 0xC0, 0, 0, 0, 0, 0, 0, 0x46 } };
+static const GUID IID_IUnknown = { 0x00000000, 0, 0, { 0xC0, 0, 0, 0, 0, 0, 0, 0x46 } };
+static const GUID IID_IShellLinkW = { 0x000214F9, 0, 0, { 0xC0, 0, 0, 0, 0, 0, 0, 0x46 } };
+static const GUID IID_IPersistFile = { 0x0000010B, 0, 0, { 0xC0, 0, 0, 0, 0, 0, 0, 0x46 } };
+
+typedef struct { void **link, **file; int refs; char target[4096], dir[4096]; } ShellLink;
+
+static int same(const GUID *a, const GUID *b) { return memcmp(a, b, sizeof *a) == 0; }
+static ShellLink *of_file(void *view) { return (ShellLink *)((void **)view - 1); }
+
+static int link_query(ShellLink *o, const GUID *iid, void **out)
+{
+    *out = same(iid, &IID_IUnknown) || same(iid, &IID_IShellLinkW) ? (void *)&o->link
+         : same(iid, &IID_IPersistFile) ? (void *)&o->file : NULL;
+    if (*out == NULL)
+        return E_NOINTERFACE;
+    o->refs++;
+    return S_OK;
+}
+
+static unsigned link_add_ref(ShellLink *o) { return ++o->refs; }
+
+static unsigned link_release(ShellLink *o)
+{
+    int left = --o->refs;
+    if (left == 0)
+        free(o);
+    return left;
+}
+
+static int link_set_working_directory(ShellLink *o, const unsigned short *dir)
+{
+    narrow(dir, o->dir, sizeof o->dir);
+    return S_OK;
+}
+
+static int link_set_path(ShellLink *o, const unsigned short *target)
+{
+    narrow(target, o->target, sizeof o->target);
+    return S_OK;
+}
+
+static int file_query(void *f, const GUID *iid, void **out) { return link_query(of_file(f), iid, out); }
+static unsigned file_add_ref(void *f) { return link_add_ref(of_file(f)); }
+static unsigned file_release(void *f) { return link_release(of_file(f)); }
+
+static int file_save(void *f, const unsigned short *name, int remember)
+{
+    char path[4096];
+    narrow(name, path, sizeof path);
+    FILE *out = fopen(path, "w");
+    if (out == NULL)
+        return E_FAIL;
+    fprintf(out, "target=%s\ndir=%s\n", of_file(f)->target, of_file(f)->dir);
+    return fclose(out) == 0 ? S_OK : E_FAIL;
+}
+
+static int not_implemented(void) { return E_NOTIMPL; }
+
 int CoCreateInstance(const GUID *cls, void *outer, unsigned ctx, const GUID *iid, void **out)
 {
+    static void *link_slots[21], *file_slots[9];
     *out = NULL;
-    return (int)0x80040154;   /* REGDB_E_CLASSNOTREG: no shell links here */
+    if (!same(cls, &CLSID_ShellLink))
+        return REGDB_E_CLASSNOTREG;
+    if (!same(iid, &IID_IShellLinkW))
+        return E_NOINTERFACE;
+    for (int i = 0; i < 21; i++)
+        link_slots[i] = (void *)not_implemented;
+    for (int i = 0; i < 9; i++)
+        file_slots[i] = (void *)not_implemented;
+    link_slots[0] = (void *)link_query;
+    link_slots[1] = (void *)link_add_ref;
+    link_slots[2] = (void *)link_release;
+    link_slots[9] = (void *)link_set_working_directory;
+    link_slots[20] = (void *)link_set_path;
+    file_slots[0] = (void *)file_query;
+    file_slots[1] = (void *)file_add_ref;
+    file_slots[2] = (void *)file_release;
+    file_slots[6] = (void *)file_save;
+    ShellLink *o = calloc(1, sizeof *o);
+    if (o == NULL)
+        return E_FAIL;
+    o->link = link_slots;
+    o->file = file_slots;
+    o->refs = 1;
+    *out = &o->link;
+    return S_OK;
 }
 
 void *ShellExecuteW(void *h, const unsigned short *op, const unsigned short *file, const unsigned short *params,

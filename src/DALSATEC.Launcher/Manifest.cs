@@ -108,7 +108,7 @@ public sealed class Manifest
         var segs = f.Path.Split('/');
         for (var i = 0; i < segs.Length; i++)
             segs[i] = Uri.EscapeDataString(segs[i]);
-        var b = Base.EndsWith("/") ? Base : Base + "/";
+        var b = Base.Length == 0 || Base.EndsWith("/") ? Base : Base + "/";
         return new Uri(new Uri(Source!, b), string.Join("/", segs));
     }
 

@@ -25,6 +25,8 @@ public class RuleTests
             new Uri("https://updates.example/dl/manifest.json"));
         Assert.Equal(Sha, m.Files[0].Sha256);
         Assert.Equal("https://updates.example/dl/release/files/data/a%20b.pak", m.FileUri(m.Files[0]).AbsoluteUri);
+        m = Manifest.Parse(Ok.Replace("[]", $$"""[ { "path": "a.pak", "size": 3, "sha256": "{{Sha}}" } ]"""), new Uri("https://updates.example/dl/manifest.json"));
+        Assert.Equal("https://updates.example/dl/a.pak", m.FileUri(m.Files[0]).AbsoluteUri);
     }
 
     [Theory]

@@ -1,4 +1,3 @@
-using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
 
 namespace Dalsatec.Launcher;
@@ -19,7 +18,7 @@ public sealed class Gfx
     {
         if (_ready) return;
         var inp = new GdiplusStartupInput { GdiplusVersion = 1 };
-        GdiStatus.Check(GdiplusStartup(out _, ref inp, IntPtr.Zero), "GdiplusStartup");
+        GdiStatus.Check(GdiPlusApi.GdiplusStartup(out _, ref inp, IntPtr.Zero), "GdiplusStartup");
         _head = LoadHeadFont();
         foreach (var n in new[] { "Segoe UI", "Tahoma", "Arial", "DejaVu Sans" })
             if (GdiPlusApi.GdipCreateFontFamilyFromName(n, IntPtr.Zero, out _body) == 0) break;
@@ -73,9 +72,6 @@ public sealed class Gfx
         }
         return IntPtr.Zero;
     }
-
-    static int GdiplusStartup(out IntPtr tok, ref GdiplusStartupInput inp, IntPtr none)
-        => GdiPlusApi.GdiplusStartup(out tok, ref inp, none);
 
     public static byte[] Resource(string name)
     {

@@ -1,8 +1,5 @@
 using System;
 using System.IO;
-using System.Reflection.Emit;
-using System.Runtime.InteropServices;
-using System.Runtime.Loader;
 namespace Dalsatec.Launcher;
 /// <summary>
 /// Desktop / Start-menu shortcut, created via the Shell's IShellLinkW COM object.

@@ -158,11 +158,11 @@ public static class WindowHost
         }
         if (m == WindowApi.WM_NCHITTEST)      // custom title bar: frameless with a draggable top
         {
-            var pt = new POINT { X = (short)WindowApi.LOWORD(l), Y = (short)WindowApi.HIWORD(l) };
+            var pt = new POINT { X = WindowApi.LOWORD(l), Y = WindowApi.HIWORD(l) };
             WindowApi.ScreenToClient(h, ref pt);
             float x = pt.X / _scale, y = pt.Y / _scale;
             if (y < 44 && x < 860) return new IntPtr(2);    // HTCAPTION
-            return new IntPtr(1);
+            return new IntPtr(WindowApi.HTCLIENT);
         }
         if (m == WindowApi.WM_MOUSEMOVE)
         {
@@ -222,8 +222,8 @@ public static class WindowHost
             case "play":
                 if (_app.CanPlay)
                 {
-                    string? err2 = _app.Play();
-                    if (err2 != null) Toast(err2);
+                    string? err = _app.Play();
+                    if (err != null) Toast(err);
                     else WindowApi.SetTimer(h, new IntPtr(2), 1500, IntPtr.Zero);
                 }
                 else if (RetryMode())
@@ -253,8 +253,7 @@ public static class WindowHost
     // ---------- compositing ----------
     static void Paint(IntPtr h)
     {
-        var ps = new PAINTSTRUCT();
-        IntPtr dc = WindowApi.BeginPaint(h, out ps);
+        IntPtr dc = WindowApi.BeginPaint(h, out var ps);
         WindowApi.GetClientRect(h, out var rc);
         int pw = Math.Max(1, rc.Right - rc.Left), ph = Math.Max(1, rc.Bottom - rc.Top);
         if (_back == IntPtr.Zero || _bw != pw || _bh != ph)

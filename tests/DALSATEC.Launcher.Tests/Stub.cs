@@ -1,6 +1,10 @@
 using Dalsatec.Stub;
 using Microsoft.AspNetCore.Builder;
 
+// Log is one per process and Program.Main points it into its root: one test at a time, so no other
+// test writes into a root that is being removed.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace Dalsatec.Launcher.Tests;
 
 /// <summary>The stand-in update server of stubs/server on a loopback port, with a data folder of the test's own.</summary>
